@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CharacterHub
+{
+    public partial class App : Application
+    {
+    }
+}
