@@ -150,12 +150,11 @@ namespace CharacterHub
                 if (endIndex > beginIndex)
                 {
                     // After trimming, BeginString sits at 0 but endIndex is still the old offset,
-                    // so the length is computed from the untrimmed string. For example with
-                    // "xx<$Begin>ab<$End>", beginIndex=2, start=10, endIndex=12, giving length 2
-                    // taken from the trimmed string.
+                    // so the length subtracts beginIndex. For example with "xx<$Begin>ab<$End>",
+                    // beginIndex=2, start=8, endIndex=12, giving length 2, so "ab".
                     message = message.Substring(beginIndex);
-                    int start = beginIndex + BeginString.Length;
-                    string data = message.Substring(start, (endIndex - start));
+                    int start = BeginString.Length;
+                    string data = message.Substring(start, (endIndex - beginIndex - start));
                     // Empty frames are discarded.
                     if (data.Length > 0) { messages.Add(data); }
                     endIndex = message.IndexOf(EndString);

@@ -25,8 +25,8 @@ namespace CharacterHub
         protected ConcurrentQueue<HubDataPacket> DataPacketQueue = new ConcurrentQueue<HubDataPacket>();
 
         /// <summary>
-        /// Capped at 256 by SetBufferSize. The read thread takes at most 12 bytes per packet
-        /// whatever this holds.
+        /// Capped at 256 by SetBufferSize. The read thread takes at most this many bytes per
+        /// packet.
         /// </summary>
         protected int StreamReadAmount = 8;
         protected int BufferedReadAmount = 4096;
@@ -152,11 +152,11 @@ namespace CharacterHub
         }
 
         /// <summary>
-        /// Returns true when no connect task is held, whatever the name suggests.
+        /// Returns true while a connect task is held.
         /// </summary>
         public bool IsActiveAttemptToConnect()
         {
-            return (ConnectTask == null);
+            return (ConnectTask != null);
         }
 
         /// <summary>
@@ -839,11 +839,12 @@ namespace CharacterHub
 
                         // A new buffer is used for each packet, because the queued packet keeps a
                         // reference to it.
-                        byte[] buffer = new byte[12];
+                        int readAmount = StreamReadAmount;
+                        byte[] buffer = new byte[readAmount];
                         int length = 0;
-                        // Reads only bytes already available, up to 12 per packet, so it does not
-                        // wait on the stream's read timeout.
-                        for (int xx = 0; xx < 12 && !ShutdownReadTask; ++xx)
+                        // Reads only bytes already available, up to StreamReadAmount per packet, so
+                        // it does not wait on the stream's read timeout.
+                        for (int xx = 0; xx < readAmount && !ShutdownReadTask; ++xx)
                         {
                             if (!NetworkStream.DataAvailable)
                             {

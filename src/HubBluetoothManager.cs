@@ -377,7 +377,7 @@ namespace CharacterHub
 
         public bool CloseDevice(string deviceName)
         {
-			return false;
+			return Disconnect(deviceName);
         }
 
         public bool SetDeviceBufferSize(string deviceName, int size)

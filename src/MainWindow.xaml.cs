@@ -785,7 +785,11 @@ namespace CharacterHub
                                     }
                                     else if (message.StartsWith("BT_ReadDeviceBytes"))
                                     {
-                                        BluetoothReadDeviceBytes(TruncateMessage(message));
+                                        ProcessResults newItem2 = BluetoothReadDeviceBytes(TruncateMessage(message));
+                                        if (newItem2 != null)
+                                        {
+                                            ProcessResultsQueue.Enqueue(newItem2);
+                                        }
                                     }
                                     else if (message.StartsWith("BT_WriteDeviceBytes"))
                                     {
