@@ -74,13 +74,16 @@ namespace CharacterHub
         public void Initialize()
 		{
 			ConnectionStart = DateTime.Now;
+			// Reset keeps the client but not its discovery, so a start after a reset drops it
+			// first.
+			if (! HasStartedInitialization) { DisableBluetooth(); }
 			EnableBluetooth();
 		}
 
 		public void EnableBluetooth()
 		{
 			// Calling this twice is harmless; an existing client means discovery is already set
-			// up.
+			// up, since Initialize drops a client that Reset has left behind.
 			if (Client != null) { return; }
 			// With no radio, or a radio that is neither connectable nor discoverable, nothing is
 			// created and Client stays null, which makes every other public method a no-op.
