@@ -58,6 +58,8 @@ namespace CharacterHub
                 // Pending avoids blocking the poll loop; the listener stays open between attempts.
                 if (TcpListener.Pending())
                 {
+                    // A client that dropped is closed before the new one takes its place.
+                    if (TcpClient != null) { TcpClient.Close(); }
                     TcpClient = TcpListener.AcceptTcpClient();
                     SetClientText("Connected Successfully");
                     AttemptCounter = 0;

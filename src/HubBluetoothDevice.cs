@@ -187,10 +187,7 @@ namespace CharacterHub
 
             if (Client != null)
             {
-                if (Client.Connected)
-                {
-                    Client.Close();
-                }
+                Client.Close();
             }
 
             NetworkStream = null;
@@ -280,6 +277,15 @@ namespace CharacterHub
 
             CloseStreams();
 
+            // A client that is still connected cannot connect again, so the next attempt gets a
+            // new one.
+            if (Client != null)
+            {
+                Client.Close();
+            }
+
+            NetworkStream = null;
+            Client = null;
             ReadData.Clear();
             WriteData.Clear();
 
@@ -481,7 +487,7 @@ namespace CharacterHub
                         if (HasPhysicalPaired)
                         {
                             WriteToOutput("Physical Pair Task Successful " + DeviceInfo.DeviceName);
-                            WriteToOutput("Device " + DeviceInfo.DeviceName + " has " + DeviceInfo.InstalledServices.Length + " services");
+                            WriteToOutput("Device " + DeviceInfo.DeviceName + " has " + (DeviceInfo.InstalledServices != null ? DeviceInfo.InstalledServices.Length : 0) + " services");
                         }
                         else
                         {
@@ -562,8 +568,9 @@ namespace CharacterHub
         /// </summary>
         protected void AttemptConnectionTask()
         {
-            // Unlike pairing, this dereferences InstalledServices with no null check.
-            if (DeviceInfo.InstalledServices.Length == 0)
+            // Unlike pairing, a null service list is an error here, since there is no service to
+            // connect to.
+            if (DeviceInfo.InstalledServices == null || DeviceInfo.InstalledServices.Length == 0)
             {
                 SetError("Failed to find service on " + DeviceInfo.DeviceName + ".");
                 return;

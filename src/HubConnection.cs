@@ -136,8 +136,7 @@ namespace CharacterHub
                     {
                         WriteDebugText("Connection Failure: Unknown");
                     }
-                    // The TcpClient is kept after a failed attempt and reused by the next
-                    // ConnectAsync call.
+                    // The next attempt closes this TcpClient and starts on a new one.
                     TcpClientTask = null;
                 }
             }
@@ -158,8 +157,11 @@ namespace CharacterHub
                 try
                 {
                     ConnectTime = DateTime.Now;
-                    if (TcpClient == null)
-                        TcpClient = new TcpClient { NoDelay = true };
+                    // A client that has been connected cannot connect again, so each attempt
+                    // starts on a new one.
+                    if (TcpClient != null)
+                        TcpClient.Close();
+                    TcpClient = new TcpClient { NoDelay = true };
 
                     // Returns at once; the outcome is checked on a later call through
                     // TcpClientTask.IsCompleted.
@@ -182,7 +184,7 @@ namespace CharacterHub
         /// </summary>
         public void CloseConnection()
         {
-            if (TcpClient != null && TcpClient.Connected)
+            if (TcpClient != null)
             {
                 // Close the client connection
                 TcpClient.Close();

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
@@ -294,7 +295,9 @@ namespace CharacterHub
         /// <summary>
         /// Logging is off until the parent sends EnableDebugLog, so writes before then are dropped.
         /// The log folder is resolved against the current directory, not the program directory.
+        /// The UI and communication threads both write, so one writes at a time.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected void WriteDebugInfo(String info, bool isException = false)
         {
             if (!EnableDebugLog)
@@ -326,12 +329,14 @@ namespace CharacterHub
             }
             catch (Exception e)
             {
-                // If writing fails, the error is only queued; the next flush may try the write
-                // again.
+                // If writing fails, logging stops until the parent enables it again, so the queued
+                // error lines are dropped rather than failing and queueing more without end.
+                EnableDebugLog = false;
                 PrintException(e, "WriteDebugInfo");
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected void WriteDebugExceptionInfo(String info)
         {
             if (!EnableDebugLog)
@@ -358,6 +363,7 @@ namespace CharacterHub
             }
             catch (Exception e)
             {
+                EnableDebugLog = false;
                 PrintException(e, "WriteDebugInfo");
             }
         }
