@@ -1116,11 +1116,11 @@ namespace CharacterHub
         {
             if (BluetoothManager.IsBluetoothRadioOn())
             {
-                HubConnection.SendMessage((int)1);
+                HubConnection.SendMessage(1);
             }
             else
             {
-                HubConnection.SendMessage((int)0);
+                HubConnection.SendMessage(0);
             }
         }
 
@@ -1135,14 +1135,14 @@ namespace CharacterHub
                 WriteToOutput("BEGIN VIRTUAL PAIR CALL");
                 if (BluetoothManager.VirtualPair(message))
                 {
-                    HubConnection.SendMessage((int)1);
+                    HubConnection.SendMessage(1);
                     WriteToOutput("END VIRTUAL PAIR CALL - SUCCESS");
                     ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                     return newItem2;
                 }
                 else
                 {
-                    HubConnection.SendMessage((int)0);
+                    HubConnection.SendMessage(0);
                     WriteToOutput("END VIRTUAL PAIR CALL - FAIL");
                     ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                     return newItem2;
@@ -1150,7 +1150,7 @@ namespace CharacterHub
             }
             else
             {
-                HubConnection.SendMessage((int)0);
+                HubConnection.SendMessage(0);
             }
             return null;
         }
@@ -1162,14 +1162,14 @@ namespace CharacterHub
                 WriteToOutput("BEGIN PHYSICAL PAIR CALL");
                 if (BluetoothManager.PhysicalPair(message))
                 {
-                    HubConnection.SendMessage((int)1);
+                    HubConnection.SendMessage(1);
                     WriteToOutput("END PHYSICAL PAIR CALL - SUCCESS");
                     ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                     return newItem2;
                 }
                 else
                 {
-                    HubConnection.SendMessage((int)0);
+                    HubConnection.SendMessage(0);
                     WriteToOutput("END PHYSICAL PAIR CALL - FAIL");
                     ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                     return newItem2;
@@ -1177,7 +1177,7 @@ namespace CharacterHub
             }
             else
             {
-                HubConnection.SendMessage((int)0);
+                HubConnection.SendMessage(0);
             }
 
             return null;
@@ -1188,14 +1188,14 @@ namespace CharacterHub
             WriteToOutput("BEGIN EJECT PAIRED DEVICES CALL");
             if (BluetoothManager.EjectPairedDevices())
             {
-                HubConnection.SendMessage((int)1);
+                HubConnection.SendMessage(1);
                 WriteToOutput("END EJECT PAIRED DEVICES CALL - SUCCESS");
                 ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                 return newItem2;
             }
             else
             {
-                HubConnection.SendMessage((int)0);
+                HubConnection.SendMessage(0);
                 WriteToOutput("END EJECT PAIRED DEVICES CALL - FAIL");
                 ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                 return newItem2;
@@ -1222,7 +1222,7 @@ namespace CharacterHub
                     }
                     if (BluetoothManager.Connect(split[0], port))
                     {
-                        HubConnection.SendMessage((int)1);
+                        HubConnection.SendMessage(1);
                         ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                         return newItem2;
                     }
@@ -1236,7 +1236,7 @@ namespace CharacterHub
             {
                 BluetoothManager.SetWarning("Incomplete connect message.");
             }
-            HubConnection.SendMessage((int)0);
+            HubConnection.SendMessage(0);
             return null;
         }
 
@@ -1252,14 +1252,14 @@ Console.WriteLine("Disconnect Device " + split[0]);
                     if (BluetoothManager.Disconnect(split[0]))
                     {
 Console.WriteLine("Disconnected Device " + split[0]);
-                        HubConnection.SendMessage((int)1);
+                        HubConnection.SendMessage(1);
                         ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                         return newItem2;
                     }
                 }
             }
 Console.WriteLine("Failed to disconnect Device " + message);
-            HubConnection.SendMessage((int)0);
+            HubConnection.SendMessage(0);
             return null;
         }
 
@@ -1277,13 +1277,13 @@ Console.WriteLine("Failed to disconnect Device " + message);
                 {
                     if (BluetoothManager.SetDeviceBufferSize(split[0], size))
                     {
-                        HubConnection.SendMessage((int)1);
+                        HubConnection.SendMessage(1);
                         ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                         return newItem2;
                     }
                 }
             }
-            HubConnection.SendMessage((int)0);
+            HubConnection.SendMessage(0);
             return null;
         }
 
@@ -1295,11 +1295,11 @@ Console.WriteLine("Failed to disconnect Device " + message);
             if (message.Length > 0)
             {
                 int bytesAvailable = BluetoothManager.GetDeviceBytesAvailable(message);
-                HubConnection.SendMessage((int)bytesAvailable);
+                HubConnection.SendMessage(bytesAvailable);
                 ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                 return newItem2;
             }
-            HubConnection.SendMessage((int)0);
+            HubConnection.SendMessage(0);
             return null;
         }
 
@@ -1323,7 +1323,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
                     // exactly.
                     if (bytes != null && bytes.Length == count)
                     {
-                        HubConnection.SendMessage((byte[])bytes);
+                        HubConnection.SendMessage(bytes);
                         WriteToOutput("ReadDeviceBytes has read " + count + " bytes");
                         ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                         return newItem2;
@@ -1381,7 +1381,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
                                 bytes[index] = ComputeByteValue(data[index * 2], data[index * 2 + 1]);
                             }
                             BluetoothManager.WriteDeviceBytes(split[0], bytes);
-                            HubConnection.SendMessage((int)1);
+                            HubConnection.SendMessage(1);
                             ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
                             return newItem2;
                         }
@@ -1396,7 +1396,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
                     }
                 }
             }
-            HubConnection.SendMessage((int)0);
+            HubConnection.SendMessage(0);
             if (errorMessage.Length > 0)
             {
                 ProcessResults newItem3 = new ProcessResults() { BluetoothDebugText = errorMessage };
@@ -1407,7 +1407,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
 
         protected bool IsValidByteValue(Char hi, Char lo)
         {
-            if (CharToHexDictionary.ContainsKey((Char)hi) && CharToHexDictionary.ContainsKey((Char)lo))
+            if (CharToHexDictionary.ContainsKey(hi) && CharToHexDictionary.ContainsKey(lo))
             {
                 return true;
             }
@@ -1417,11 +1417,11 @@ Console.WriteLine("Failed to disconnect Device " + message);
         protected byte ComputeByteValue(Char hi, Char lo)
         {
             byte value = 0;
-            if (CharToHexDictionary.ContainsKey((Char)hi) && CharToHexDictionary.ContainsKey((Char)lo))
+            if (CharToHexDictionary.ContainsKey(hi) && CharToHexDictionary.ContainsKey(lo))
             {
                 // High digit times 16 plus low digit: 'F','F' gives 15 × 16 + 15 = 255, so the
                 // cast to byte never overflows.
-                int intValue = CharToHexDictionary[(Char)hi] * 16 + CharToHexDictionary[(Char)lo];
+                int intValue = CharToHexDictionary[hi] * 16 + CharToHexDictionary[lo];
                 value = (byte)intValue;
             }
             return value;
@@ -1434,7 +1434,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
         protected void BluetoothCloseDevice(String message)
         {
             BluetoothManager.CloseDevice(message);
-            HubConnection.SendMessage((int)1);
+            HubConnection.SendMessage(1);
         }
 
         protected String TruncateMessage(String message)
