@@ -192,8 +192,7 @@ namespace CharacterHub
             while (client.Available > 0)
             {
 		        int bytesAvailable = client.GetStream().Read(bytes, 0, bytes.Length);
-		        string bytesMessage = Encoding.ASCII.GetString(bytes, 0, bytesAvailable);
-		        returnMessage += bytesMessage;
+		        returnMessage += Encoding.ASCII.GetString(bytes, 0, bytesAvailable);
             }
             return returnMessage;
         }

@@ -143,11 +143,10 @@ namespace CharacterHub
         }
 
         /// <summary>
-        /// Always returns false. The elapsed time is computed but not used.
+        /// Always returns false.
         /// </summary>
         public bool IsMoldy()
         {
-            TimeSpan delta = DateTime.Now - PairDateTime;
             return false;
         }
 
@@ -179,7 +178,7 @@ namespace CharacterHub
             if (ConnectTask != null)
             {
                 WriteToOutputQueue("Shutting down ConnectTask for " + DeviceInfo.DeviceName);
-                bool isFinished = ConnectTask.Wait(50);
+                ConnectTask.Wait(50);
                 ConnectTask = null;
             }
 
@@ -520,8 +519,7 @@ namespace CharacterHub
                 WriteToOutput("Prepare Physical Pair Task");
                 PhysicalPairTask = new Task<bool>(() =>
                 {
-                    bool bonded = BluetoothSecurity.PairRequest(DeviceInfo.DeviceAddress, PairID);
-                    return bonded;
+                    return BluetoothSecurity.PairRequest(DeviceInfo.DeviceAddress, PairID);
                 });
                 PhysicalPairTask.Start();
                 WriteToOutput("Physical Pair Task Started");
@@ -804,8 +802,7 @@ namespace CharacterHub
             else
             {
                 WriteToOutputQueue("Start Read Bytes " + StreamReadAmount);
-                ThreadStart ts = new ThreadStart(ReadStreamThreadFunction);
-                ReadStreamThread = new Thread(ts);
+                ReadStreamThread = new Thread(new ThreadStart(ReadStreamThreadFunction));
                 ReadStreamThread.IsBackground = true;
                 ReadStreamThread.Start();
             }
@@ -870,9 +867,7 @@ namespace CharacterHub
 
                         if (length > 0)
                         {
-                            string accumulator = DataToHexString(buffer, length);
-
-                            WriteToOutputQueue("BT Read and Queue packet of " + length + " bytes for " + DeviceInfo.DeviceName + " Queue len = " + DataPacketQueue.Count + " [" + accumulator + "]");
+                            WriteToOutputQueue("BT Read and Queue packet of " + length + " bytes for " + DeviceInfo.DeviceName + " Queue len = " + DataPacketQueue.Count + " [" + DataToHexString(buffer, length) + "]");
                             DataPacketQueue.Enqueue(new HubDataPacket() { Data = buffer, Count = length });
                             Thread.Sleep(1);
                         }

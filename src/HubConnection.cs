@@ -394,8 +394,7 @@ namespace CharacterHub
                 var numberOfBytesRead = client.GetStream().Read(myReadBuffer, 0, myReadBuffer.Length);
                 // ASCII decoding turns bytes above 127 into '?', so non-ASCII text does not
                 // survive.
-                var temp = Encoding.ASCII.GetString(myReadBuffer, 0, numberOfBytesRead);
-                data += temp;
+                data += Encoding.ASCII.GetString(myReadBuffer, 0, numberOfBytesRead);
             }
 
             return data;

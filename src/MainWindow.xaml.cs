@@ -93,8 +93,6 @@ namespace CharacterHub
                 // A second instance closes itself before InitializeComponent, so the window never
                 // shows; the label writes in the constructor are skipped on that path.
                 int count = FindProcessCount("CharacterHub");
-                int viewerCount = FindProcessCount("CharacterViewer");
-                int movieCount = FindProcessCount("LBMoviePlayer");
 
                 if (count > 1)
                 {
@@ -703,23 +701,19 @@ namespace CharacterHub
                                     WriteToOutput("-- MSG: " + message);
                                     if (message.CompareTo("OpenCharacterViewer") == 0)
                                     {
-                                        ProcessResults newItem = new ProcessResults() { LaunchUnityPlayer = true };
-                                        ProcessResultsQueue.Enqueue(newItem);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { LaunchUnityPlayer = true });
                                     }
                                     else if (message.CompareTo("CloseCharacterViewer") == 0)
                                     {
-                                        ProcessResults newItem = new ProcessResults() { ShutdownUnityPlayer = true };
-                                        ProcessResultsQueue.Enqueue(newItem);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { ShutdownUnityPlayer = true });
                                     }
                                     else if (message.CompareTo("OpenMoviePlayer") == 0)
                                     {
-                                        ProcessResults newItem = new ProcessResults() { LaunchMoviePlayer = true };
-                                        ProcessResultsQueue.Enqueue(newItem);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { LaunchMoviePlayer = true });
                                     }
                                     else if (message.CompareTo("CloseMoviePlayer") == 0)
                                     {
-                                        ProcessResults newItem = new ProcessResults() { ShutdownMoviePlayer = true };
-                                        ProcessResultsQueue.Enqueue(newItem);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { ShutdownMoviePlayer = true });
                                     }
                                     else if (message.CompareTo("EnableDebugLog") == 0)
                                     {
@@ -812,29 +806,24 @@ namespace CharacterHub
                                     else if (message.CompareTo("BT_Start") == 0)
                                     {
                                         BluetoothStart();
-                                        ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                                        ProcessResultsQueue.Enqueue(newItem2);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { RefreshBluetoothInterface = true });
                                     }
                                     else if (message.CompareTo("BT_Stop") == 0)
                                     {
                                         BluetoothStop();
-                                        ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                                        ProcessResultsQueue.Enqueue(newItem2);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { RefreshBluetoothInterface = true });
                                     }
                                     else if (message.CompareTo("HideHub") == 0)
                                     {
-                                        ProcessResults newItem = new ProcessResults() { HideHub = true };
-                                        ProcessResultsQueue.Enqueue(newItem);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { HideHub = true });
                                     }
                                     else if (message.CompareTo("CloseHub") == 0)
                                     {
-                                        ProcessResults newItem = new ProcessResults() { ShutdownHub = true };
-                                        ProcessResultsQueue.Enqueue(newItem);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { ShutdownHub = true });
                                     }
                                     else if (message.CompareTo("Disconnect") == 0)
                                     {
-                                        ProcessResults newItem = new ProcessResults() { Disconnect = true };
-                                        ProcessResultsQueue.Enqueue(newItem);
+                                        ProcessResultsQueue.Enqueue(new ProcessResults() { Disconnect = true });
                                     }
                                     else if (message.StartsWith("MP_"))
                                     {
@@ -1137,15 +1126,13 @@ namespace CharacterHub
                 {
                     HubConnection.SendMessage(1);
                     WriteToOutput("END VIRTUAL PAIR CALL - SUCCESS");
-                    ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                    return newItem2;
+                    return new ProcessResults() { RefreshBluetoothInterface = true };
                 }
                 else
                 {
                     HubConnection.SendMessage(0);
                     WriteToOutput("END VIRTUAL PAIR CALL - FAIL");
-                    ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                    return newItem2;
+                    return new ProcessResults() { RefreshBluetoothInterface = true };
                 }
             }
             else
@@ -1164,15 +1151,13 @@ namespace CharacterHub
                 {
                     HubConnection.SendMessage(1);
                     WriteToOutput("END PHYSICAL PAIR CALL - SUCCESS");
-                    ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                    return newItem2;
+                    return new ProcessResults() { RefreshBluetoothInterface = true };
                 }
                 else
                 {
                     HubConnection.SendMessage(0);
                     WriteToOutput("END PHYSICAL PAIR CALL - FAIL");
-                    ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                    return newItem2;
+                    return new ProcessResults() { RefreshBluetoothInterface = true };
                 }
             }
             else
@@ -1190,15 +1175,13 @@ namespace CharacterHub
             {
                 HubConnection.SendMessage(1);
                 WriteToOutput("END EJECT PAIRED DEVICES CALL - SUCCESS");
-                ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                return newItem2;
+                return new ProcessResults() { RefreshBluetoothInterface = true };
             }
             else
             {
                 HubConnection.SendMessage(0);
                 WriteToOutput("END EJECT PAIRED DEVICES CALL - FAIL");
-                ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                return newItem2;
+                return new ProcessResults() { RefreshBluetoothInterface = true };
             }
         }
 
@@ -1223,8 +1206,7 @@ namespace CharacterHub
                     if (BluetoothManager.Connect(split[0], port))
                     {
                         HubConnection.SendMessage(1);
-                        ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                        return newItem2;
+                        return new ProcessResults() { RefreshBluetoothInterface = true };
                     }
                 }
                 else
@@ -1253,8 +1235,7 @@ Console.WriteLine("Disconnect Device " + split[0]);
                     {
 Console.WriteLine("Disconnected Device " + split[0]);
                         HubConnection.SendMessage(1);
-                        ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                        return newItem2;
+                        return new ProcessResults() { RefreshBluetoothInterface = true };
                     }
                 }
             }
@@ -1278,8 +1259,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
                     if (BluetoothManager.SetDeviceBufferSize(split[0], size))
                     {
                         HubConnection.SendMessage(1);
-                        ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                        return newItem2;
+                        return new ProcessResults() { RefreshBluetoothInterface = true };
                     }
                 }
             }
@@ -1296,8 +1276,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
             {
                 int bytesAvailable = BluetoothManager.GetDeviceBytesAvailable(message);
                 HubConnection.SendMessage(bytesAvailable);
-                ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                return newItem2;
+                return new ProcessResults() { RefreshBluetoothInterface = true };
             }
             HubConnection.SendMessage(0);
             return null;
@@ -1325,8 +1304,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
                     {
                         HubConnection.SendMessage(bytes);
                         WriteToOutput("ReadDeviceBytes has read " + count + " bytes");
-                        ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                        return newItem2;
+                        return new ProcessResults() { RefreshBluetoothInterface = true };
                     }
                     else
                     {
@@ -1342,8 +1320,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
             }
             if (errorMessage.Length > 0)
             {
-                ProcessResults newItem3 = new ProcessResults() { BluetoothDebugText = errorMessage };
-                return newItem3;
+                return new ProcessResults() { BluetoothDebugText = errorMessage };
             }
             return null;
         }
@@ -1382,8 +1359,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
                             }
                             BluetoothManager.WriteDeviceBytes(split[0], bytes);
                             HubConnection.SendMessage(1);
-                            ProcessResults newItem2 = new ProcessResults() { RefreshBluetoothInterface = true };
-                            return newItem2;
+                            return new ProcessResults() { RefreshBluetoothInterface = true };
                         }
                         else
                         {
@@ -1399,8 +1375,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
             HubConnection.SendMessage(0);
             if (errorMessage.Length > 0)
             {
-                ProcessResults newItem3 = new ProcessResults() { BluetoothDebugText = errorMessage };
-                return newItem3;
+                return new ProcessResults() { BluetoothDebugText = errorMessage };
             }
             return null;
         }
@@ -1421,8 +1396,7 @@ Console.WriteLine("Failed to disconnect Device " + message);
             {
                 // High digit times 16 plus low digit: 'F','F' gives 15 × 16 + 15 = 255, so the
                 // cast to byte never overflows.
-                int intValue = CharToHexDictionary[hi] * 16 + CharToHexDictionary[lo];
-                value = (byte)intValue;
+                value = (byte)(CharToHexDictionary[hi] * 16 + CharToHexDictionary[lo]);
             }
             return value;
         }
