@@ -1429,15 +1429,14 @@ Console.WriteLine("Failed to disconnect Device " + message);
 
 
         /// <summary>
-        /// This returns the first process whose name equals partialName exactly, ignoring case;
-        /// despite the parameter name, it does not match partial names.
+        /// This returns the first process whose name equals processName exactly, ignoring case.
         /// </summary>
-        protected Process FindProcess(String partialName)
+        protected Process FindProcess(String processName)
         {
             Process[] processes = Process.GetProcesses();
             foreach (Process currentProcess in processes)
             {
-                if (currentProcess != null && currentProcess.ProcessName.ToLower().CompareTo(partialName.ToLower()) == 0)
+                if (currentProcess != null && currentProcess.ProcessName.ToLower().CompareTo(processName.ToLower()) == 0)
                 {
                     return currentProcess;
                 }
@@ -1445,14 +1444,14 @@ Console.WriteLine("Failed to disconnect Device " + message);
             return null;
         }
 
-        protected int FindProcessCount(String partialName)
+        protected int FindProcessCount(String processName)
         {
             Process[] processes = Process.GetProcesses();
             int count = 0;
             for (int index = 0; index < processes.Length; index++)
             {
                 Process currentProcess = processes[index];
-                if (currentProcess != null && currentProcess.ProcessName.ToLower().CompareTo(partialName.ToLower()) == 0)
+                if (currentProcess != null && currentProcess.ProcessName.ToLower().CompareTo(processName.ToLower()) == 0)
                 {
                     count++;
                 }
